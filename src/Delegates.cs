@@ -1,0 +1,4 @@
+namespace ServerDiagnostics
+{
+	public delegate void Notify();
+}

@@ -157,7 +157,7 @@ namespace ServerDiagnostics.VerificationItems
             return false;
         }
 
-        private string GetFQDN()
+        internal static string GetFQDN()
         {
             string domainName = IPGlobalProperties.GetIPGlobalProperties().DomainName;
             string hostName = Dns.GetHostName();

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ServerDiagnostics
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace ServerDiagnostics
+{
+    internal static class Branding
+    {
+        public const string ProductName = "IXNOLIO Mobile Authentication";
+    }
+}

@@ -22,7 +22,7 @@ namespace ServerDiagnostics.Util
 		{
 			try
 			{
-				DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
+				using DirectoryEntry directoryEntry = new DirectoryEntry("LDAP://RootDSE");
 				AdDn = (string)directoryEntry.Properties["defaultNamingContext"].Value;
 				LOGGER.Trace("DN of active directory is " + AdDn);
 			}

@@ -22,9 +22,10 @@ namespace ServerDiagnostics.Util
 					RedirectStandardOutput = true,
 					RedirectStandardError = true
 				};
-				Process process = Process.Start(startInfo);
-				string stdOut = process.StandardOutput.ReadToEnd();
-				string stdErr = process.StandardError.ReadToEnd();
+				using Process process = Process.Start(startInfo);
+				Task<string> stdErrTask = process.StandardError.ReadToEndAsync();
+				string stdOut = await process.StandardOutput.ReadToEndAsync();
+				string stdErr = await stdErrTask;
 				await Task.Run(delegate
 				{
 					process.WaitForExit();

@@ -79,7 +79,7 @@ namespace ServerDiagnostics.VerificationItems
             X509Certificate2 cert;
             try
             {
-                cert = new X509Certificate2(fileDialog.FileName, dialog.Password);
+                cert = new X509Certificate2(fileDialog.FileName, dialog.Password, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
             }
             catch (Exception ex)
             {

@@ -4,6 +4,7 @@ using System;
 using System.Diagnostics;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 
 namespace ServerDiagnostics.VerificationItems
@@ -21,16 +22,16 @@ namespace ServerDiagnostics.VerificationItems
 		public RootCertificateVerification(X509Certificate2 certificate)
 		{
 			this.certificate = certificate;
-			base.txtTitle.Text = "Root certificate";
-			base.txtTitle.ToolTip = "Check if IXNOLIO Mobile Authentication root certificate has been imported into active directory.";
-			btnImport = AddButton(base.pnlError, "Install", InstallCertificate);
+			txtTitle.Text = "Root certificate";
+			txtTitle.ToolTip = "Check if IXNOLIO Mobile Authentication root certificate has been imported into active directory.";
+			btnImport = AddButton(pnlError, "Install", InstallCertificate);
 		}
 
 		public override async void VerifyAsync()
 		{
 			LOGGER.Trace("begin check for root certificate");
-			await SetStatusAsync(VerificationTemplate.Status.Pending);
-			btnImport.Visibility = System.Windows.Visibility.Visible;
+			await SetStatusAsync(Status.Pending);
+			btnImport.Visibility = Visibility.Visible;
 			await Task.Delay(300);
 			try
 			{
@@ -44,36 +45,34 @@ namespace ServerDiagnostics.VerificationItems
 			}
 			catch (Exception ex)
 			{
-				Exception ex2 = ex;
-				LOGGER.Error(ex2, "Cannot access RootCA store");
-				await SetError("Cannot access RootCA store: " + ex2.Message);
-				btnImport.Visibility = System.Windows.Visibility.Collapsed;
+				LOGGER.Error(ex, "Cannot access RootCA store");
+				await SetError("Cannot access RootCA store: " + ex.Message);
+				btnImport.Visibility = Visibility.Collapsed;
 				return;
 			}
 			try
 			{
-				string storeDn2 = "CN=" + certificate.GetSimpleSubject() + ",CN=AIA,CN=Public Key Services,CN=Services,CN=Configuration";
-				LOGGER.Debug("looking for root certificate in " + storeDn2);
-				if (!ldapCertStoreHelper.StoreContainsCertificate(storeDn2, certificate))
+				string subCaDn = "CN=" + certificate.GetSimpleSubject() + ",CN=AIA,CN=Public Key Services,CN=Services,CN=Configuration";
+				LOGGER.Debug("looking for root certificate in " + subCaDn);
+				if (!ldapCertStoreHelper.StoreContainsCertificate(subCaDn, certificate))
 				{
 					await SetError("Root certificate not in SubCA store.");
 					return;
 				}
 			}
-			catch (Exception ex3)
+			catch (Exception ex)
 			{
-				Exception ex4 = ex3;
-				LOGGER.Error(ex4, "Cannot access SubCA store");
-				await SetError("Cannot access SubCA store: " + ex4.Message);
-				btnImport.Visibility = System.Windows.Visibility.Collapsed;
+				LOGGER.Error(ex, "Cannot access SubCA store");
+				await SetError("Cannot access SubCA store: " + ex.Message);
+				btnImport.Visibility = Visibility.Collapsed;
 				return;
 			}
-			await SetStatusAsync(VerificationTemplate.Status.Ok);
+			await SetStatusAsync(Status.Ok);
 		}
 
 		private async void InstallCertificate()
 		{
-			await SetStatusAsync(VerificationTemplate.Status.Pending);
+			await SetStatusAsync(Status.Pending);
 			try
 			{
 				System.IO.File.WriteAllBytes("root.crt", certificate.RawData);
@@ -84,12 +83,12 @@ namespace ServerDiagnostics.VerificationItems
 				await SetError("Unable to write certificate file");
 				return;
 			}
-			bool num = await ProcessUtil.ExecuteAsync("certutil", "-dspublish -f root.crt RootCA");
-			if (num)
+			bool success = await ProcessUtil.ExecuteAsync("certutil", "-dspublish -f root.crt RootCA");
+			if (success)
 			{
-				num = await ProcessUtil.ExecuteAsync("certutil", "-addstore -enterprise -f -v Root root.crt");
+				success = await ProcessUtil.ExecuteAsync("certutil", "-addstore -enterprise -f -v Root root.crt");
 			}
-			if (num)
+			if (success)
 			{
 				VerifyAsync();
 				ImportCompleted();
@@ -102,9 +101,9 @@ namespace ServerDiagnostics.VerificationItems
 			{
 				System.IO.File.Delete("root.crt");
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				LOGGER.Error(ex2, "Could not delete root certificate file");
+				LOGGER.Error(ex, "Could not delete root certificate file");
 			}
 		}
 	}

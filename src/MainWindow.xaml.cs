@@ -175,9 +175,9 @@ namespace ServerDiagnostics
             // remove all verification items
             lstVerification.Items.Clear();
 
-            LdapsCertificateVerification userCertificateVerification = new LdapsCertificateVerification();
-            lstVerification.Items.Add(userCertificateVerification);
-            userCertificateVerification.VerifyAsync();
+            LdapsCertificateVerification ldapsCertificateVerification = new LdapsCertificateVerification();
+            lstVerification.Items.Add(ldapsCertificateVerification);
+            ldapsCertificateVerification.VerifyAsync();
 
             DomainControllerCertificateVerification domainControllerCertificateVerification =
                 new DomainControllerCertificateVerification();

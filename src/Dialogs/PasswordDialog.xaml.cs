@@ -19,12 +19,12 @@ namespace ServerDiagnostics.Dialogs
 		private void BtnOk_Click(object sender, RoutedEventArgs e)
 		{
 			Password = txtPassword.Password;
-			base.DialogResult = true;
+			DialogResult = true;
 		}
 
 		private void BtnCancel_Click(object sender, RoutedEventArgs e)
 		{
-			base.DialogResult = false;
+			DialogResult = false;
 		}
 	}
 }

@@ -53,11 +53,11 @@ namespace ServerDiagnostics.Util
 
 		public List<X509Certificate2> GetAmaCertificatesInStore(string storeDn, string subjectSuffix)
 		{
-			List<X509Certificate2> list = new List<X509Certificate2>();
+			List<X509Certificate2> certificates = new List<X509Certificate2>();
 			LOGGER.Debug("looking for certificates in " + storeDn + " with subject ending in " + subjectSuffix + ".");
 			if (!LdapEntryExists(storeDn))
 			{
-				return list;
+				return certificates;
 			}
 			X509Store x509Store = certStoreUtil.OpenLdapStore("LDAP:///" + storeDn + "," + AdDn + "?cACertificate");
 			try
@@ -68,7 +68,7 @@ namespace ServerDiagnostics.Util
 					if (X509CertificateUtil.IsValid(certificate) && certificate.GetSimpleSubject().EndsWith(subjectSuffix, StringComparison.CurrentCultureIgnoreCase))
 					{
 						LOGGER.Debug("found a valid ama-cert (" + certificate.SerialNumber + ")");
-						list.Add(certificate);
+						certificates.Add(certificate);
 					}
 				}
 			}
@@ -76,16 +76,16 @@ namespace ServerDiagnostics.Util
 			{
 				certStoreUtil.CloseStore();
 			}
-			LOGGER.Debug($"returning {list.Count} certificates");
-			return list;
+			LOGGER.Debug($"returning {certificates.Count} certificates");
+			return certificates;
 		}
 
 		private bool LdapEntryExists(string storeDn)
 		{
-			string text = "LDAP://" + storeDn + "," + AdDn;
-			if (!DirectoryEntry.Exists(text))
+			string path = "LDAP://" + storeDn + "," + AdDn;
+			if (!DirectoryEntry.Exists(path))
 			{
-				LOGGER.Debug("The path " + text + " does not exist in the active directory");
+				LOGGER.Debug("The path " + path + " does not exist in the active directory");
 				return false;
 			}
 			return true;
